@@ -62,7 +62,7 @@ public sealed class AgentSession : IDisposable
                 if (frame is null) break; // 정상 종료
                 switch (frame.Value.Type)
                 {
-                    case FrameType.VideoJpeg:
+                    case FrameType.Video:
                         _latestJpeg = frame.Value.Payload;
                         FrameReceived?.Invoke(frame.Value.Payload);
                         break;
@@ -70,10 +70,10 @@ public sealed class AgentSession : IDisposable
                         // 원격 화면 하드웨어 비디오
                         H264Received?.Invoke(frame.Value.Payload);
                         break;
-                    case FrameType.AudioPcm:
+                    case FrameType.Audio:
                         AudioReceived?.Invoke(frame.Value.Payload);
                         break;
-                    case FrameType.ShareData:
+                    case FrameType.FileChunk:
                         OnDownloadChunk(frame.Value.Payload);
                         break;
                     case FrameType.Control:
@@ -178,7 +178,7 @@ public sealed class AgentSession : IDisposable
         int n;
         while ((n = await fsIn.ReadAsync(buf, _cts.Token)) > 0)
         {
-            await _fs.WriteFrameAsync(FrameType.ShareData, buf.AsMemory(0, n), _cts.Token);
+            await _fs.WriteFrameAsync(FrameType.FileChunk, buf.AsMemory(0, n), _cts.Token);
             sent += n;
             progress?.Report(sent);
         }
@@ -325,7 +325,7 @@ public sealed class AgentSession : IDisposable
         int n;
         while ((n = await input.ReadAsync(buf, token)) > 0)
         {
-            await _fs.WriteFrameAsync(FrameType.RdpData, buf.AsMemory(0, n), token);
+            await _fs.WriteFrameAsync(FrameType.UpdateChunk, buf.AsMemory(0, n), token);
             sent += n;
             progress?.Report(sent);
         }

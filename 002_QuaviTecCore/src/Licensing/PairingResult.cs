@@ -3,7 +3,7 @@
  */
 namespace QuaviTec.Core.Licensing;
 
-public sealed record PairingResult(int Status, string Code, string Message, PairingInfo? Info)
+public sealed record PairingResult(int Status, string? Code, string? Message, PairingInfo? Info)
 {
     /// <summary>
     /// A 2xx status with null Info is still false.
