@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Sockets;
 using QuaviTec.Core.Net;
 
