@@ -30,6 +30,9 @@ public sealed class ServerConfig
     public bool UseRelay { get; set; }
     public string RelayHost { get; set; } = "";
     public int RelayPort { get; set; } = 48620;
+    /// <summary>WOL 매직 패킷을 보낼 주소와 포트 — 기본은 브로드캐스트, 시험에서는 127.0.0.1.</summary>
+    public string WolAddress { get; set; } = "255.255.255.255";
+    public int WolPort { get; set; } = 9;
 
     public static ServerConfig Load()
     {

@@ -1,0 +1,107 @@
+using QuaviTec.Core.Net;
+using QuaviTec.Relay;
+using QuaviTec.Server;
+using QuaviTec.Server.Net;
+using static QuaviTec.Tests.TestAgent;
+
+namespace QuaviTec.Tests;
+
+public class RelayTests
+{
+    private static RelayServer StartRelay(out int port)
+    {
+        var relay = new RelayServer(port = FreePort());
+        relay.Start();
+        return relay;
+    }
+
+    [Fact]
+    public async Task AgentWaitingOnSeatZeroReachesListenerThroughRelay()
+    {
+        using var relay = StartRelay(out var relayPort);
+        var cfg = Config(relayPort);
+        var listener = new AgentListener(cfg, _ => { });
+        var connected = Signal<AgentSession>();
+        listener.AgentConnected += s => connected.TrySetResult(s);
+        // PC 가 먼저 기다리고 콘솔이 나중에 자리에 등록한다.
+        var dial = RelayDial.OpenAsync("127.0.0.1", relayPort,
+            new RelayMessage { Type = RelayProtocol.Agent, Room = RelayProtocol.RoomHex(cfg.PairingKey), Seat = "0" }, default);
+        listener.Start();
+        try
+        {
+            using var tcp = await dial.WaitAsync(Wait);
+            var (result, fs) = await HandshakeAsync(tcp, cfg.PairingKey, "r1");
+            Assert.True(result.Ok);
+            Assert.Equal("r1", (await connected.Task.WaitAsync(Wait)).AgentId);
+            fs.Dispose();
+        }
+        finally { await listener.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task SecondConsoleOnSameSeatEvictsFirst()
+    {
+        using var relay = StartRelay(out var relayPort);
+        var a = Config(relayPort);
+        var b = Config(relayPort);
+        b.PairingKey = a.PairingKey;
+        var first = new AgentListener(a, _ => { });
+        var second = new AgentListener(b, _ => { });
+        var evicted = Signal<bool>();
+        var tookOver = Signal<bool>();
+        var firstTookOver = false;
+        first.SeatEvicted += () => evicted.TrySetResult(true);
+        first.SeatTakenOver += () => firstTookOver = true;
+        second.SeatTakenOver += () => tookOver.TrySetResult(true);
+        first.Start();
+        try
+        {
+            var until = DateTime.UtcNow + Wait;
+            while (!first.RelayConnected)
+            {
+                Assert.True(DateTime.UtcNow < until, "첫 콘솔이 릴레이에 등록되지 않았습니다.");
+                await Task.Delay(20);
+            }
+            second.Start();
+            await Task.WhenAll(evicted.Task, tookOver.Task).WaitAsync(Wait);
+            Assert.False(firstTookOver);
+        }
+        finally
+        {
+            await first.StopAsync();
+            await second.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task SupportLinkMeetsHostShowingSameCode()
+    {
+        using var relay = StartRelay(out var relayPort);
+        const string code = "123456789";
+        // SupportLink 는 저장된 설정에서 릴레이 주소를 읽는다 — 데이터 폴더는 함께 쓰므로 끝나면 되돌린다.
+        var saved = ServerConfig.Load();
+        var (host, port) = (saved.RelayHost, saved.RelayPort);
+        saved.RelayHost = "127.0.0.1";
+        saved.RelayPort = relayPort;
+        saved.Save();
+        var link = new SupportLink(code, _ => { });
+        var connected = Signal<AgentSession>();
+        link.Connected += s => connected.TrySetResult(s);
+        try
+        {
+            link.Start();
+            using var tcp = await RelayDial.OpenAsync("127.0.0.1", relayPort,
+                new RelayMessage { Type = RelayProtocol.SupportHost, Code = code }, default).WaitAsync(Wait);
+            var (result, fs) = await HandshakeAsync(tcp, code, "h1");
+            Assert.True(result.Ok);
+            Assert.Equal("h1", (await connected.Task.WaitAsync(Wait)).AgentId);
+            fs.Dispose();
+        }
+        finally
+        {
+            link.Dispose();
+            (saved.RelayHost, saved.RelayPort) = (host, port);
+            saved.Save();
+        }
+    }
+}
