@@ -9,6 +9,8 @@ using QuaviTec.Server;
 using QuaviTec.Server.Agent;
 using QuaviTec.Server.Net;
 
+using static QuaviTec.Tests.TestAgent;
+
 namespace QuaviTec.Tests;
 
 /// <summary>클라이언트 역할: 루프백의 진짜 AgentListener 에 붙어 AgentSession 의 요청에 답한다.</summary>
@@ -31,15 +33,6 @@ public class AgentTests : IDisposable
         _agents.ForEach(a => a.Stop());
         _listener.StopAsync().Wait();
         Directory.Delete(_tmp, true);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     /// <summary>host 가 비면 자동 탐색(127.0.0.1 로 질의).</summary>

@@ -5,6 +5,8 @@ using QuaviTec.Core.Licensing;
 using QuaviTec.Core.Update;
 using QuaviTec.Stubs;
 
+using static QuaviTec.Tests.TestAgent;
+
 namespace QuaviTec.Tests;
 
 public class PassClientTests : IDisposable
@@ -18,15 +20,6 @@ public class PassClientTests : IDisposable
     {
         _stub?.Dispose();
         Directory.Delete(_dir, true);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     private PassClient StartStub(string? package = null)

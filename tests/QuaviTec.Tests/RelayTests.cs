@@ -1,6 +1,7 @@
 using QuaviTec.Core.Net;
 using QuaviTec.Relay;
 using QuaviTec.Server;
+using QuaviTec.Server.Agent;
 using QuaviTec.Server.Net;
 using static QuaviTec.Tests.TestAgent;
 
@@ -23,19 +24,24 @@ public class RelayTests
         var listener = new AgentListener(cfg, _ => { });
         var connected = Signal<AgentSession>();
         listener.AgentConnected += s => connected.TrySetResult(s);
-        // PC 가 먼저 기다리고 콘솔이 나중에 자리에 등록한다.
-        var dial = RelayDial.OpenAsync("127.0.0.1", relayPort,
-            new RelayMessage { Type = RelayProtocol.Agent, Room = RelayProtocol.RoomHex(cfg.PairingKey), Seat = "0" }, default);
+        // PC(클라이언트 역할)가 먼저 릴레이에서 기다리고 콘솔이 나중에 자리에 등록한다.
+        var agent = new AgentService(new AgentConfig
+        {
+            AgentId = "r1", PairingKey = cfg.PairingKey,
+            Managers = [new ManagerEndpoint { UseRelay = true, RelayHost = "127.0.0.1", RelayPort = relayPort, ManagerId = "0" }],
+        }, _ => { });
+        agent.Start();
+        await Task.Delay(200);
         listener.Start();
         try
         {
-            using var tcp = await dial.WaitAsync(Wait);
-            var (result, fs) = await HandshakeAsync(tcp, cfg.PairingKey, "r1");
-            Assert.True(result.Ok);
             Assert.Equal("r1", (await connected.Task.WaitAsync(Wait)).AgentId);
-            fs.Dispose();
         }
-        finally { await listener.StopAsync(); }
+        finally
+        {
+            agent.Stop();
+            await listener.StopAsync();
+        }
     }
 
     [Fact]

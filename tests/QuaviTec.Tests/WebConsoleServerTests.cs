@@ -10,19 +10,12 @@ using QuaviTec.Server;
 using QuaviTec.Server.Net;
 using QuaviTec.Server.Web;
 
+using static QuaviTec.Tests.TestAgent;
+
 namespace QuaviTec.Tests;
 
 public class WebConsoleServerTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // 서버에는 LAN 주소가 아니라 127.0.0.1 로 간다 — Url 에서는 토큰만 쓴다.
     private static string Token(WebConsoleServer web) => new Uri(web.Url).Query[3..];
 
