@@ -62,8 +62,7 @@ public static class UpdateChecker
             await Task.Run(() => UpdateApplier.Install(zip, AppContext.BaseDirectory));
             // 새로 뜨는 프로그램이 단일 실행 잠금에 막히지 않게 먼저 놓는다.
             SingleInstance.Release();
-            UpdateApplier.Restart(AppContext.BaseDirectory);
-            Application.Current.Shutdown();
+            UpdateApplier.Restart(AppContext.BaseDirectory); // 새로 띄우고 이 프로세스는 끝난다
         }
         catch (Exception ex)
         {
