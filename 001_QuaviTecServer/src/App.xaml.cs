@@ -32,6 +32,7 @@ public partial class App : Application
         switch (login.Mode)
         {
             case StartMode.Server:
+                Autostart.SetEnabled(false); // 콘솔로 쓰는 PC 는 Windows 로그인 때 자동 실행하지 않는다
                 ShowMain(new MainWindow(cfg, login.Account, login.AccessToken));
                 break;
             case StartMode.Client:

@@ -168,6 +168,7 @@ public partial class MainWindow : Window
     private void StopListening()
     {
         if (_listener is null) return;
+        StopWeb(); // 웹 클라이언트는 이 리스너의 PC 들을 보여 준다
         _ = _listener.StopAsync();
         _listener = null;
         _rows.Clear();

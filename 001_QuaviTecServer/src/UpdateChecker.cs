@@ -15,6 +15,8 @@ namespace QuaviTec.Server;
 public static class UpdateChecker
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
+    /// <summary>이번 실행에서 이미 물어본 버전 — 시작 창과 콘솔이 같은 버전을 두 번 묻지 않는다.</summary>
+    private static readonly HashSet<string> Offered = new();
 
     /// <summary>quiet 이면 새 버전이 없을 때 아무것도 알리지 않는다.</summary>
     public static void CheckInBackground(Window owner, string passUrl, Action<string> log, bool quiet)
@@ -36,6 +38,7 @@ public static class UpdateChecker
                 if (!quiet) log($"최신 버전입니다 (v{AppVersion.Current}).");
                 return;
             }
+            if (!Offered.Add(info.Version)) return;
 
             var answer = MessageBox.Show(owner,
                 $"새 버전 v{info.Version} 이 있습니다 (지금 v{AppVersion.Current}).\n\n" +

@@ -1,4 +1,5 @@
 using QuaviTec.Core.Net;
+using QuaviTec.Core.Protocol;
 using QuaviTec.Relay;
 using QuaviTec.Server;
 using QuaviTec.Server.Agent;
@@ -56,24 +57,33 @@ public class RelayTests
         var evicted = Signal<bool>();
         var tookOver = Signal<bool>();
         var firstTookOver = false;
+        var onFirst = Signal<AgentSession>();
+        var onSecond = Signal<AgentSession>();
         first.SeatEvicted += () => evicted.TrySetResult(true);
         first.SeatTakenOver += () => firstTookOver = true;
+        first.AgentConnected += s => onFirst.TrySetResult(s);
         second.SeatTakenOver += () => tookOver.TrySetResult(true);
+        second.AgentConnected += s => onSecond.TrySetResult(s);
+        // 릴레이로 붙은 PC 는 밀려난 콘솔에서 끊기고, 다시 붙어 자리를 가진 콘솔로 간다.
+        var agent = new AgentService(new AgentConfig
+        {
+            AgentId = "r1", PairingKey = a.PairingKey,
+            Managers = [new ManagerEndpoint { UseRelay = true, RelayHost = "127.0.0.1", RelayPort = relayPort, ManagerId = a.ManagerNo.ToString() }],
+        }, _ => { });
         first.Start();
+        agent.Start();
         try
         {
-            var until = DateTime.UtcNow + Wait;
-            while (!first.RelayConnected)
-            {
-                Assert.True(DateTime.UtcNow < until, "첫 콘솔이 릴레이에 등록되지 않았습니다.");
-                await Task.Delay(20);
-            }
+            await onFirst.Task.WaitAsync(Wait);
             second.Start();
             await Task.WhenAll(evicted.Task, tookOver.Task).WaitAsync(Wait);
             Assert.False(firstTookOver);
+            Assert.Equal("r1", (await onSecond.Task.WaitAsync(Wait)).AgentId);
+            Assert.Empty(first.Sessions);
         }
         finally
         {
+            agent.Stop();
             await first.StopAsync();
             await second.StopAsync();
         }
@@ -91,8 +101,8 @@ public class RelayTests
         saved.RelayPort = relayPort;
         saved.Save();
         var link = new SupportLink(code, _ => { });
-        var connected = Signal<AgentSession>();
-        link.Connected += s => connected.TrySetResult(s);
+        var connected = Signal<(AgentSession, SystemStatsMessage?)>();
+        link.Connected += s => connected.TrySetResult((s, s.LatestStats));
         try
         {
             link.Start();
@@ -100,7 +110,10 @@ public class RelayTests
                 new RelayMessage { Type = RelayProtocol.SupportHost, Code = code }, default).WaitAsync(Wait);
             var (result, fs) = await HandshakeAsync(tcp, code, "h1");
             Assert.True(result.Ok);
-            Assert.Equal("h1", (await connected.Task.WaitAsync(Wait)).AgentId);
+            await fs.WriteFrameAsync(FrameType.Control, new SystemStatsMessage { MonitorCount = 2 }.ToUtf8(), default);
+            var (session, stats) = await connected.Task.WaitAsync(Wait);
+            Assert.Equal("h1", session.AgentId);
+            Assert.Equal(2, stats?.MonitorCount);
             fs.Dispose();
         }
         finally

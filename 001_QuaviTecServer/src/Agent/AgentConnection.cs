@@ -293,7 +293,7 @@ public sealed class AgentConnection
             await StatusAsync("restarting");
             await SendAsync(new UpdateStatusMessage { State = "done", Message = $"{offer.Version} 설치 완료", CurrentVersion = AppVersion.Current });
             _log($"업데이트 {offer.Version} 설치 — 다시 시작합니다.");
-            UpdateApplier.Restart(AppDir);
+            UpdateApplier.Restart(AppDir, ["--auto", "--min"]); // PC 역할로 다시 뜬다(자동 실행과 같은 인자)
         }
         catch (Exception ex)
         {

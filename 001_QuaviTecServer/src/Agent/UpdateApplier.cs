@@ -35,10 +35,10 @@ public static class UpdateApplier
         finally { try { Directory.Delete(staging, true); } catch { } }
     }
 
-    /// <summary>appDir 의 QuaviTec.exe 를 같은 인자로 다시 띄우고 이 프로세스를 끝낸다.</summary>
-    public static void Restart(string appDir)
+    /// <summary>appDir 의 QuaviTec.exe 를 args 로(없으면 같은 인자로) 다시 띄우고 이 프로세스를 끝낸다.</summary>
+    public static void Restart(string appDir, IEnumerable<string>? args = null)
     {
-        Process.Start(Path.Combine(appDir, "QuaviTec.exe"), Environment.GetCommandLineArgs().Skip(1)).Dispose();
+        Process.Start(Path.Combine(appDir, "QuaviTec.exe"), args ?? Environment.GetCommandLineArgs().Skip(1)).Dispose();
         Environment.Exit(0);
     }
 }

@@ -7,7 +7,8 @@ namespace QuaviTec.Server.Net;
 /// <summary>
 /// 관제 릴레이 링크 — 이 콘솔의 방(페어링 키) + 자리(관제 번호)를 릴레이에 등록해 두고,
 /// 릴레이에서 기다리는 PC 마다 새 연결을 열어 받은 핸드셰이크 루틴에 넘긴다.
-/// 같은 자리에 다른 콘솔이 등록하면 밀려나고(Evicted), 그 뒤로는 다시 붙지 않는다.
+/// 같은 자리에 다른 콘솔이 등록하면 밀려나고(Evicted), 그 뒤로는 다시 붙지 않는다 — 밀려나거나 멈추면
+/// 릴레이로 연 PC 연결을 모두 닫아, PC 들이 다시 붙어 자리를 가진 콘솔로 가게 한다.
 /// </summary>
 public sealed class RelayManagerLink
 {
@@ -16,6 +17,7 @@ public sealed class RelayManagerLink
     private readonly Action<string> _log;
     private readonly CancellationTokenSource _cts = new();
     private TcpClient? _control;
+    private readonly List<TcpClient> _relayed = new();
     private volatile bool _connected;
 
     public event Action? Evicted;
@@ -36,6 +38,11 @@ public sealed class RelayManagerLink
     {
         try { _cts.Cancel(); } catch { }
         _control?.Dispose();
+        lock (_relayed)
+        {
+            foreach (var tcp in _relayed) tcp.Dispose();
+            _relayed.Clear();
+        }
     }
 
     private string Room => RelayProtocol.RoomHex(_cfg.PairingKey);
@@ -77,6 +84,7 @@ public sealed class RelayManagerLink
             if (msg.Type == RelayProtocol.Evicted)
             {
                 _log("릴레이: 같은 관제 번호의 다른 콘솔이 자리를 가져갔습니다.");
+                Stop();
                 Evicted?.Invoke();
                 return true;
             }
@@ -91,6 +99,12 @@ public sealed class RelayManagerLink
         {
             var tcp = await RelayDial.OpenAsync(_cfg.RelayHost, _cfg.RelayPort,
                 new RelayMessage { Type = RelayProtocol.Accept, Room = Room, Seat = Seat, Ticket = ticket }, ct);
+            lock (_relayed)
+            {
+                if (ct.IsCancellationRequested) { tcp.Dispose(); return; } // 그새 밀려났거나 멈췄다
+                _relayed.RemoveAll(t => t.Client is null); // 이미 끝난 세션이 닫은 것
+                _relayed.Add(tcp);
+            }
             await _handshake(tcp);
         }
         catch (OperationCanceledException) { }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Sockets;
 using QuaviTec.Core.Net;
+using QuaviTec.Core.Protocol;
 
 namespace QuaviTec.Server.Net;
 
@@ -46,7 +47,10 @@ public sealed class SupportLink : IDisposable
             if (!result.Ok) throw new IOException("인증 실패");
             var session = new AgentSession(tcp, fs, result);
             _session = session;
-            Connected?.Invoke(session);
+            // 첫 사용량(에이전트가 핸드셰이크 바로 뒤에 보낸다)이 온 뒤에 알린다 — 뷰어가 모니터 수를 읽는다.
+            Action<SystemStatsMessage>? first = null;
+            first = _ => { session.StatsReceived -= first; Connected?.Invoke(session); };
+            session.StatsReceived += first;
             session.Start();
         }
         catch (OperationCanceledException) { fs?.Dispose(); tcp?.Dispose(); }
