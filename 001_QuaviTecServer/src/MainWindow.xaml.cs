@@ -172,6 +172,7 @@ public partial class MainWindow : Window
         _ = _listener.StopAsync();
         _listener = null;
         _rows.Clear();
+        BuildSlots(); // 빈 자리는 그대로 — 다시 대기하면 PC 들이 제 자리로 붙는다
         UpdateCount();
         ListenBtn.Content = "대기 시작";
         Log("대기를 중지했습니다.");

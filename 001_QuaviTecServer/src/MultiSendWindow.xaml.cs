@@ -67,6 +67,7 @@ namespace QuaviTec.Server
         private async Task SendToOneAsync(MultiSendTarget target, string? remoteDir, long totalBytes)
         {
             long doneBytes = 0;
+            target.Succeeded = false; // 지난 전송의 결과가 이번 집계에 남지 않게
             try
             {
                 foreach (var file in _files)

@@ -367,7 +367,7 @@ namespace QuaviTec.Server
                     using var wake = System.Threading.EventWaitHandle.OpenExisting(WakeName);
                     wake.Set();
                 }
-                catch (System.Threading.WaitHandleCannotBeOpenedException) { return true; }
+                catch (System.Threading.WaitHandleCannotBeOpenedException) { /* 본체가 아직 뜨는 중 — 깨울 것 없이 끝난다 */ }
                 return false;
             }
             catch { return true; }

@@ -316,13 +316,14 @@ public sealed class UpdateTarget : INotifyPropertyChanged
     {
         Row = row;
         // 재접속으로 행의 버전이 갱신되면 표시 버전도 갱신되도록 변경을 전달한다.
-        row.PropertyChanged += (_, args) =>
+        // 약한 이벤트로 붙여, 오래 사는 행이 닫힌 창의 대상을 붙잡지 않게 한다.
+        PropertyChangedEventManager.AddHandler(row, (_, args) =>
         {
             if (args.PropertyName == nameof(AgentRow.Version))
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentVersion)));
             }
-        };
+        }, nameof(AgentRow.Version));
     }
     public AgentRow Row { get; }
     public int Slot => Row.Slot;
