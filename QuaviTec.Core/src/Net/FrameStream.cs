@@ -84,9 +84,6 @@ public sealed class FrameStream : IDisposable
         return buf;
     }
 
-    private Task<byte[]?> ReadExactlyAsync(int count, CancellationToken ct)
-        => ReadExactlyAsync(count, ct, false);
-
     public void Dispose()
     {
         _writeLock.Dispose();

@@ -1,3 +1,5 @@
+using QuaviTec.Core.Protocol;
+
 namespace QuaviTec.Core.Net;
 
 /// <summary>
@@ -9,7 +11,7 @@ public sealed class ManagerEndpoint
     public string Label { get; set; } = "";
     /// <summary>직결 모드일 때의 매니저 host(port 기본 48610).</summary>
     public string Host { get; set; } = "";
-    public int Port { get; set; } = 48610;
+    public int Port { get; set; } = QuaviTecProtocol.DefaultControlPort;
     /// <summary>릴레이 모드 여부.</summary>
     public bool UseRelay { get; set; }
     /// <summary>자동 탐색 — 같은 LAN의 매니저를 찾는다(UseRelay가 참이면 릴레이가 우선).</summary>
@@ -23,7 +25,7 @@ public sealed class ManagerEndpoint
     {
         get
         {
-            if (!string.IsNullOrWhiteSpace(Label)) return Label!;
+            if (!string.IsNullOrWhiteSpace(Label)) return Label;
             if (UseRelay && !string.IsNullOrWhiteSpace(RelayHost))
                 return $"릴레이 {RelayHost}:{RelayPort}";
             if (AutoDiscover)

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using QuaviTec.Core.Net;
+using QuaviTec.Core.Protocol;
 
 namespace QuaviTec.Server.Net;
 
@@ -9,7 +10,7 @@ namespace QuaviTec.Server.Net;
 /// </summary>
 public sealed class DiscoveryResponder
 {
-    private const int DiscoveryPort = 48612;
+    private const int DiscoveryPort = QuaviTecProtocol.DefaultDiscoveryPort;
 
     private ServerConfig _cfg;
     private Action<string> _log;
