@@ -11,7 +11,6 @@ using QuaviTec.Server.Agent;
 using QuaviTec.Server.Net;
 
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 namespace QuaviTec.Server
 {
     /// <summary>
@@ -175,7 +174,7 @@ namespace QuaviTec.Server
             // 수동 입력이 열려 있으면 입력한 키를 쓴다.
             var managers = BuildManagers();
             var key = _manualKeyMode ? KeyBox.Text.Trim() : await FetchAccountKeyAsync();
-            if (key is null || string.IsNullOrEmpty(key)) return;
+            if (string.IsNullOrEmpty(key)) return;
 
             _agentCfg.Managers = managers;
             _agentCfg.ServerHost = managers[0].Host;

@@ -19,7 +19,7 @@ namespace QuaviTec.Server;
  */
 public partial class UpdateDeployWindow : Window
 {
-    private readonly System.Action<string> _log;
+    private readonly Action<string> _log;
     private readonly ObservableCollection<UpdateTarget> _targets = new();
     private readonly string? _passUrl;
     private readonly string? _accessToken;
@@ -32,7 +32,7 @@ public partial class UpdateDeployWindow : Window
 
     public UpdateDeployWindow(
         IEnumerable<AgentRow> rows,
-        System.Action<string> log,
+        Action<string> log,
         string? passUrl = null,
         string? accessToken = null)
     {

@@ -89,7 +89,7 @@ public partial class ViewerWindow : Window
         Attach(next);
     }
 
-    /// <summary>원격 PC의 모니터가 둘 이상이면 모니터마다 전환 버튼을 만든다. [MONITORS]</summary>
+    /// <summary>원격 PC의 모니터가 둘 이상이면 모니터마다 전환 버튼을 만든다.</summary>
     private void BuildMonitorButtons()
     {
         int count = _session.LatestStats?.MonitorCount ?? 1;
@@ -204,7 +204,7 @@ public partial class ViewerWindow : Window
         XferText.Text = "클립보드 동기화됨 — 원격에서 붙여넣기(Ctrl+V).";
     }
 
-    /// <summary>[PUSH_FILE] 원격 PC로 파일 보내기 — 선택 즉시 백그라운드 전송, 진행률을 표시.</summary>
+    /// <summary>원격 PC로 파일 보내기 — 선택 즉시 백그라운드 전송, 진행률을 표시.</summary>
     private async void SendFile_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new Microsoft.Win32.OpenFileDialog { Title = "원격 PC로 보낼 파일 선택" };
@@ -215,12 +215,12 @@ public partial class ViewerWindow : Window
             var progress = new Progress<long>(sent => XferText.Text = $"전송 중... {sent * 100 / Math.Max(1L, total)}% ({sent:N0}/{total:N0})");
             XferText.Text = "파일 전송 시작...";
             await _session.SendFileAsync(dlg.FileName, progress);
-            XferText.Text = $"전송 완료: {Path.GetFileName(dlg.FileName)} → 원격 바탕화면\\{"QuaviTec_받은파일"}";
+            XferText.Text = $"전송 완료: {Path.GetFileName(dlg.FileName)} → 원격 바탕화면\\QuaviTec_받은파일";
         }
         catch (Exception ex) { XferText.Text = $"파일 전송 실패: {ex.Message}"; }
     }
 
-    /// <summary>[REMOTE_FILE] 원격 PC의 파일 탐색기 — 위치로 이동·열기와 받기·보내기.</summary>
+    /// <summary>원격 PC의 파일 탐색기 — 위치로 이동·열기와 받기·보내기.</summary>
     private void FileExplorer_Click(object sender, RoutedEventArgs e)
     {
         new FileExplorerWindow(_session) { Owner = this }.Show();

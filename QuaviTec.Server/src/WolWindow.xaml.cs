@@ -5,7 +5,7 @@ using QuaviTec.Server.Net;
 namespace QuaviTec.Server;
 
 /// <summary>
-/// [WOL] 등록된 슬롯의 MAC 주소 목록 + 온라인 상태. 행의 버튼으로 전원 켜기 신호를 보낸다.
+/// 등록된 슬롯의 MAC 주소 목록 + 온라인 상태. 행의 버튼으로 전원 켜기 신호를 보낸다.
 /// </summary>
 public partial class WolWindow : Window
 {

@@ -53,7 +53,7 @@ public sealed class AgentListener
         // The accept loop runs in the background until _cts is cancelled.
         _ = Task.Run(AcceptLoopAsync);
         _discovery = new DiscoveryResponder(_cfg, _log);
-        _discovery!.Start();
+        _discovery.Start();
         if (_cfg.UseRelay && !string.IsNullOrWhiteSpace(_cfg.RelayHost))
         {
             // The relay link is given the same handshake routine, so relayed connections pass the
@@ -111,7 +111,7 @@ public sealed class AgentListener
             lock (_lock) _bySlot[result.Slot] = session;
             session.Closed += OnSessionClosed;
             AgentConnected?.Invoke(session);
-            _log($"에이전트 접속: 슬롯 {result.Slot} · {result.Hello!.MachineName} ({tcp.Client.RemoteEndPoint})");
+            _log($"에이전트 접속: 슬롯 {result.Slot} · {result.Hello.MachineName} ({tcp.Client.RemoteEndPoint})");
             session.Start();
         }
         catch (Exception ex)
